@@ -359,6 +359,7 @@ namespace ExternalEventsWPF
                 }
                 updatedData["MAC"] = GetMac();
                 DateTime current = DateTime.Now;
+                updatedData["CheckDate"] = current.ToString("yyyy-MM-dd-HH-mm");
                 TimeSpan timeRemaining = endLic - current;
                 string timeRem = (timeRemaining.Days+1).ToString();
                 string messg = licensetype + timeRem + " days left";
