@@ -187,7 +187,6 @@ namespace Autodesk.Revit.DB
         public bool Set(double value) => Store(value, StorageType.Double);
         public bool Set(int value) => Store(value, StorageType.Integer);
         public bool Set(string value) => Store(value, StorageType.String);
-        public bool Set(ElementId value) => Store(value, StorageType.ElementId);
 
         private bool Store(object newValue, StorageType type)
         {

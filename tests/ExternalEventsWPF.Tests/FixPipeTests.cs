@@ -90,7 +90,7 @@ namespace ExternalEventsWPF.Tests
         {
             Func<XYZ, double> at = p => side * (axis == 1 ? p.Y : p.Z);
             double face = axis == 1 ? 5 : 1;
-            Assert.Equal(at(P(bypass, 0)), at(P(bypass, 1)), 9);
+            Assert.Equal(0, (P(bypass, 1) - P(bypass, 0)).CrossProduct(End).GetLength(), 9);
             Assert.True(at(P(bypass, 0)) - half - clearance >= face, "the bypass lies at " + P(bypass, 0));
         }
 
