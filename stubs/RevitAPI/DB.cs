@@ -480,6 +480,7 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
+    /// <summary>The stand-in keeps no undo history: changes stand as they are made.</summary>
     public class Transaction : IDisposable
     {
         public Transaction(Document document) { }
