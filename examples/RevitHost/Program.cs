@@ -53,8 +53,9 @@ namespace RevitHost
                 Console.WriteLine("Ribbon panel: " + panel.Name);
                 foreach (RibbonItem item in panel.GetItems())
                 {
-                    button = item as PushButton ?? button;
-                    Console.WriteLine("  button " + item.Name + ": " + button?.ItemText + " -> " + button?.ClassName);
+                    PushButton pushButton = item as PushButton;
+                    button = pushButton ?? button;
+                    Console.WriteLine("  button " + item.Name + ": " + pushButton?.ItemText + " -> " + pushButton?.ClassName);
                 }
             }
             return button;
