@@ -1107,7 +1107,7 @@ namespace ExternalEventsWPF
                     ElementId piperlevel = secondpipe.get_Parameter(BuiltInParameter.RBS_START_LEVEL_PARAM).AsElementId();
 
                     // Trays are always created from points. Neighbours found here are joined
-                    // afterwards by elbows at the old end points.
+                    // afterwards to the new stubs at the old end points.
                     Connector con1 = TrayFindConnectedTo(secondpipe, line1.GetEndPoint(0));
                     Connector con2 = TrayFindConnectedTo(secondpipe, line1.GetEndPoint(1));
 
@@ -1169,13 +1169,13 @@ namespace ExternalEventsWPF
                     if (con1 != null)
                     {
                         s2sc = TrayFindConnector(ssc1, start);
-                        fi = doc.Create.NewElbowFitting(con1, s2sc);
+                        con1.ConnectTo(s2sc);
                     }
 
                     if (con2 != null)
                     {
                         ssc1c = TrayFindConnector(eec1, end);
-                        fi = doc.Create.NewElbowFitting(ssc1c, con2);
+                        ssc1c.ConnectTo(con2);
                     }
                     }catch{}
 
@@ -1189,8 +1189,8 @@ namespace ExternalEventsWPF
                     ElementId piperlevel = secondpipe.get_Parameter(BuiltInParameter.RBS_START_LEVEL_PARAM).AsElementId();
 
 
-                    // Neighbouring connectors are looked up, but both branches below create the
-                    // stubs from points in the same way.
+                    // Neighbouring connectors are looked up. Both branches below create the stubs
+                    // from points, and a stub whose end has a neighbour is joined to it.
                     Connector con1 = CondFindConnectedTo(secondpipe, line1.GetEndPoint(0));
                     Connector con2 = CondFindConnectedTo(secondpipe, line1.GetEndPoint(1));
 
@@ -1198,6 +1198,7 @@ namespace ExternalEventsWPF
                     if (con1 != null)
                     {
                         ssc1 = Conduit.Create(doc, pipemap, start, ssmain, piperlevel);
+                        CondFindConnector(ssc1, start).ConnectTo(con1);
                     }
                     else
                     {
@@ -1210,6 +1211,7 @@ namespace ExternalEventsWPF
                         // The end stub is drawn from end toward eemain, so its connector at eemain
                         // is its second end.
                         eec1 = Conduit.Create(doc, pipemap, end, eemain, piperlevel);
+                        CondFindConnector(eec1, end).ConnectTo(con2);
                     }
                     else
                     {

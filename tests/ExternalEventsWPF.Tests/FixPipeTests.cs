@@ -43,6 +43,14 @@ namespace ExternalEventsWPF.Tests
             return pipe;
         }
 
+        /// <summary>A run of the same kind and type as like, drawn from a to b.</summary>
+        private MEPCurve Run(Element like, XYZ a, XYZ b)
+        {
+            if (like is Duct) return Duct.Create(doc, new ElementType(doc).Id, like.GetTypeId(), level, a, b);
+            if (like is CableTray) return CableTray.Create(doc, like.GetTypeId(), a, b, level);
+            return Conduit.Create(doc, like.GetTypeId(), a, b, level);
+        }
+
         private static XYZ P(Element run, int end) => ((LocationCurve)run.Location).Curve.GetEndPoint(end);
 
         private List<T> All<T>() => new FilteredElementCollector(doc).OfClass(typeof(T)).Cast<T>().ToList();
@@ -198,16 +206,21 @@ namespace ExternalEventsWPF.Tests
                 run.get_Parameter(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM).Set(0.1);
                 half = 0.05;
             }
+            MEPCurve[] feeds = { Run(run, new XYZ(-5, 0, 0), Start), Run(run, End, new XYZ(15, 0, 0)) };
+            feeds[0].ConnectorManager.Connectors[1].ConnectTo(((MEPCurve)run).ConnectorManager.Connectors[0]);
+            feeds[1].ConnectorManager.Connectors[0].ConnectTo(((MEPCurve)run).ConnectorManager.Connectors[1]);
             Select(run, Beam());
 
             Fix();
 
             Assert.Null(doc.GetElement(run.Id));
-            List<MEPCurve> runs = All<MEPCurve>();
+            List<MEPCurve> runs = All<MEPCurve>().Except(feeds).ToList();
             Assert.Equal(5, runs.Count);
             Assert.All(runs, r => Assert.Equal(run.GetType(), r.GetType()));
             Assert.Equal(4, All<FamilyInstance>().Count);
             AssertClears(Bypass(runs), half, Offset100mm);
+            foreach (Connector joint in new[] { feeds[0].ConnectorManager.Connectors[1], feeds[1].ConnectorManager.Connectors[0] })
+                Assert.Contains(Assert.Single(joint.AllRefs).Owner, runs.Cast<Element>());
             if (kind == "rectangular duct")
             {
                 foreach (Element added in runs.Cast<Element>().Concat(All<FamilyInstance>()))
