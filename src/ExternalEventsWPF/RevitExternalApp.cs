@@ -435,8 +435,8 @@ namespace ExternalEventsWPF
         }
 
         /// <summary>
-        /// Each clashed run gets its own transaction. When FixPipe throws, the dialog is shown and
-        /// the transaction is still committed, keeping whatever was created before the exception.
+        /// Each clashed run gets its own transaction. When FixPipe throws, the transaction is rolled
+        /// back, dropping whatever was created before the exception, and the dialog is shown.
         /// </summary>
         internal void FixClash()
         {
@@ -453,12 +453,13 @@ namespace ExternalEventsWPF
                             m_WorkData.offset, m_WorkData.topDir, m_WorkData.bottomDir, m_WorkData.directDir,
                             m_WorkData.angleDir, m_WorkData.LeftDir, m_WorkData.RightDir, m_WorkData.Angle,
                             m_WorkData.Mainelids);
+                        ts.Commit();
                     }
                     catch
                     {
+                        ts.RollBack();
                         TaskDialog.Show("Error", "Something goes wrong");
                     }
-                    ts.Commit();
                 }
             }
             m_ModelessWPFForm.fixedchangeSelClashnum(0);

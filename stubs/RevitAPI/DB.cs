@@ -295,10 +295,16 @@ namespace Autodesk.Revit.DB
 
         internal IEnumerable<Element> Elements => elements.Values;
 
+        /// <summary>While a transaction runs: how to undo each change made since it started, oldest first.</summary>
+        internal List<Action> Undo { get; set; }
+
+        internal void Record(Action undo) => Undo?.Add(undo);
+
         internal ElementId Add(Element element)
         {
             var id = new ElementId(++lastId);
             elements[id.IntegerValue] = element;
+            Record(() => elements.Remove(id.IntegerValue));
             return id;
         }
 
@@ -309,7 +315,13 @@ namespace Autodesk.Revit.DB
         {
             Element element = GetElement(elementId) ?? throw new ArgumentException("The element is not in this document.");
             elements.Remove(elementId.IntegerValue);
-            foreach (Connector connector in element.OwnConnectors) connector.DisconnectAll();
+            Record(() => elements[elementId.IntegerValue] = element);
+            foreach (Connector connector in element.OwnConnectors)
+            {
+                ConnectorSet joined = connector.AllRefs;
+                Record(() => joined.ForEach(connector.ConnectTo));
+                connector.DisconnectAll();
+            }
             var deleted = new List<ElementId> { elementId };
             foreach (var hosted in elements.Values.OfType<InsulationLiningBase>().Where(h => h.HostElementId == elementId).ToList())
                 deleted.AddRange(Delete(hosted.Id));
@@ -377,6 +389,7 @@ namespace Autodesk.Revit.DB
             if (joined.Contains(connector)) return;
             joined.Add(connector);
             connector.joined.Add(this);
+            Owner.Document?.Record(() => { joined.Remove(connector); connector.joined.Remove(this); });
         }
 
         internal void DisconnectAll()
@@ -480,17 +493,38 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    /// <summary>The stand-in keeps no undo history: changes stand as they are made.</summary>
+    /// <summary>RollBack undoes the elements added and deleted and the connector joins made since
+    /// Start; parameter values and locations are not restored.</summary>
     public class Transaction : IDisposable
     {
-        public Transaction(Document document) { }
+        private readonly Document document;
 
-        public TransactionStatus Start(string name) => TransactionStatus.Started;
-        public TransactionStatus Commit() => TransactionStatus.Committed;
+        public Transaction(Document document) { this.document = document; }
+
+        public TransactionStatus Start(string name)
+        {
+            document.Undo = new List<Action>();
+            return TransactionStatus.Started;
+        }
+
+        public TransactionStatus Commit()
+        {
+            document.Undo = null;
+            return TransactionStatus.Committed;
+        }
+
+        public TransactionStatus RollBack()
+        {
+            List<Action> undo = document.Undo;
+            document.Undo = null;
+            for (int i = undo.Count - 1; i >= 0; i--) undo[i]();
+            return TransactionStatus.RolledBack;
+        }
+
         public void Dispose() { }
     }
 
-    public enum TransactionStatus { Started, Committed }
+    public enum TransactionStatus { Started, Committed, RolledBack }
 
     public class Reference
     {
