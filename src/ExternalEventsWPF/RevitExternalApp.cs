@@ -932,7 +932,7 @@ namespace ExternalEventsWPF
 
                     // Elbows are matched by connector position. Any failure, such as a null
                     // connector or an unsupported angle, leaves the remaining joints open and the
-                    // segments unjoined, with no message.
+                    // segments unjoined, and the user is told so.
                     try
                     {
 
@@ -957,7 +957,7 @@ namespace ExternalEventsWPF
                     Connector eec1c = FindConnector(eec1, eemain);
                     fi = doc.Create.NewElbowFitting(ssc1c, eec1c);
                     added.Add(fi.Id);
-                    }catch{}
+                    }catch{ TaskDialog.Show("Error", "Elbows could not be created, the bypass is not connected"); }
                     // Insulation is copied with the old pipe's type and thickness. It must be done
                     // before the old pipe is deleted, because that deletion also removes its
                     // hosted insulation.
@@ -1070,7 +1070,7 @@ namespace ExternalEventsWPF
                         fi = doc.Create.NewElbowFitting(ssc1c, eec1c);
                         added.Add(fi.Id);
                     }
-                    catch { }
+                    catch { TaskDialog.Show("Error", "Elbows could not be created, the bypass is not connected"); }
 
                     if (secondduct.get_Parameter(BuiltInParameter.RBS_REFERENCE_INSULATION_TYPE).HasValue)
                     {
@@ -1178,7 +1178,7 @@ namespace ExternalEventsWPF
                         ssc1c = TrayFindConnector(eec1, end);
                         ssc1c.ConnectTo(con2);
                     }
-                    }catch{}
+                    }catch{ TaskDialog.Show("Error", "Elbows could not be created, the bypass is not connected"); }
 
                     ICollection<ElementId> dl = doc.Delete(secondElem.Id);
                 }
@@ -1255,7 +1255,7 @@ namespace ExternalEventsWPF
                         fi = doc.Create.NewElbowFitting(ssc1c, eec1c);
                         added.Add(fi.Id);
                     }
-                    catch { }
+                    catch { TaskDialog.Show("Error", "Elbows could not be created, the bypass is not connected"); }
 
                     ICollection<ElementId> dl = doc.Delete(secondElem.Id);
                 }
